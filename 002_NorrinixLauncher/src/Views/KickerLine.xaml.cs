@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Norrinix.Launcher.Views;
+
+public partial class KickerLine : UserControl
+{
+    /// <summary>
+    /// Loads the XAML markup; named elements stay null until this call returns.
+    /// </summary>
+    public KickerLine() => InitializeComponent();
+}
