@@ -21,11 +21,12 @@ namespace Norrinix.Core;
 /// </summary>
 sealed class NetworkTransferException(string message, Exception? inner = null) : IOException(message, inner);
 
-public sealed class TransientDownloadException : IOException
+public sealed class TransientDownloadException(string kind, Exception final, TimeSpan? retryAfter = null)
+    : IOException(final.Message, final)
 {
-    public string Kind { get; }
-    public Exception? Final { get; }
-    public TimeSpan? RetryAfter { get; }
+    public string Kind { get; } = kind;
+    public Exception Final { get; } = final;
+    public TimeSpan? RetryAfter { get; } = retryAfter;
 }
 
 sealed class RangeUnsupportedException(string reason) : Exception(reason)
@@ -53,8 +54,8 @@ public static class GameDistribution
 }
 
 public sealed record GameCandidate(
-    string Root, GameCandidateKind Kind, int Depth, string Branch,
-    long? Changelist, long ExecutableSize, bool SharedNextToGame, string Detail)
+    string Root, GameCandidateKind Kind, int Depth, string? Branch,
+    long? Changelist, long ExecutableSize, bool SharedNextToGame, string? Detail = null)
 {
     /// <summary>
     /// Only active builds and game builds can be launched; other kinds are reported but not used.

@@ -68,7 +68,7 @@ public sealed record GameInstallerOptions
     /// <summary>Free-space probe for the staging volume. Injected for
     /// deterministic tests (§2.1); the default reads the OS volume.</summary>
     public Func<string, long> FreeSpaceProbe { get; init; } =
-        FilesystemFingerprintEngine.DefaultFreeSpaceProbe;
+        DiskSpace.FreeBytes;
     /// <summary>Time source for progress records and the in-place
     /// rollback grace (decree-norrinix-delta-updates.md §5.4) — injected
     /// for deterministic tests (Q-2026-05-12-26 Decision 7/8). Delays

@@ -1,0 +1,3 @@
+namespace Norrinix.Core;
+
+public enum GamePreparationState { Ready }
