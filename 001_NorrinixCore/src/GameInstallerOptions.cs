@@ -15,19 +15,16 @@ public sealed record GameInstallerOptions
     /// game-manifest.json is absent or malformed. The app host refreshes
     /// this with each released Build so first install stays near launch
     /// size at any patch age.</summary>
-    public string ManifestUrl { get; init; } =
-        "https://cdn.example/downloads/game/32.11-CL-38202817/" +
-        "manifest-63f7120c3b69427b.json.gz";
+    public string ManifestUrl { get; init; } = GameDistribution.ManifestUrl;
     /// <summary>SHA-256 of <see cref="ManifestUrl"/>'s compressed bytes.
     /// The verified envelope also carries its own outer hash and ECDSA
     /// signature; this pin lets the installer reject a stale edge copy
     /// before reading it.</summary>
-    public string ManifestSha256 { get; init; } =
-        "63f7120c3b69427bb843d145d4efba5540cd5ed5892f2e78957c8ccdc36ea92a";
+    public string ManifestSha256 { get; init; } = GameDistribution.ManifestSha256;
     /// <summary>Exact expected manifest-*.json.gz size (7924599). With
     /// the SHA this makes bootstrap bandwidth deterministic: partial
     /// resume after interruption, no retry on Content-Length mismatch.</summary>
-    public long ManifestBytes { get; init; } = 7_924_599;
+    public long ManifestBytes { get; init; } = GameDistribution.ManifestBytes;
     /// <summary>Bytes above which a missing file joins the bulk lane
     /// rather than its game subdirectory's small lane (§3.3
     /// DefaultBulkThreshold).</summary>

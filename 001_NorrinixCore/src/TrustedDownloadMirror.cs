@@ -12,7 +12,7 @@ public static class TrustedDownloadMirror
         if (primaryUrl.Length > 2048 ||
             !Uri.TryCreate(primaryUrl, UriKind.Absolute, out var uri) ||
             uri.Scheme != Uri.UriSchemeHttps ||
-            !uri.Host.Equals("norrinix.example", StringComparison.OrdinalIgnoreCase) ||
+            !uri.Host.Equals(new Uri(LauncherTrust.UpdateUrl).Host, StringComparison.OrdinalIgnoreCase) ||
             !uri.IsDefaultPort ||
             uri.UserInfo.Length != 0 ||
             uri.Query.Length != 0 ||
@@ -26,7 +26,7 @@ public static class TrustedDownloadMirror
             decoded.Split('/').Any(part => part is "." or ".."))
             return false;
         // The path is reused still encoded, so the mirror gets exactly the path the primary got.
-        backupUrl = "https://mirror.norrinix.example" + uri.AbsolutePath;
+        backupUrl = "https://" + new Uri(LauncherTrust.ManualDownloadUrl).Host + uri.AbsolutePath;
         return true;
     }
 

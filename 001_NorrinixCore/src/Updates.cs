@@ -47,7 +47,7 @@ public sealed partial class LauncherSelfUpdater : IDisposable
         using var metadataTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         metadataTimeout.CancelAfter(TimeSpan.FromMinutes(2));
         var bytes = await TrustedDownloadMirror.ExecuteAsync(
-            "https://updates.example/downloads/launcher-update.json",
+            LauncherTrust.UpdateUrl,
             async url =>
             {
                 // Each mirror attempt gets 15 seconds, inside the 2-minute budget shared by all
