@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Security.Cryptography;
 
 namespace Norrinix.Core;
@@ -17,7 +19,51 @@ public static class UpdateEngine
         return Convert.ToHexString(digest).Equals(sha256, StringComparison.OrdinalIgnoreCase);
     }
 
-    public static void ValidateManifest(string gameRoot, LauncherManifest release) => throw new NotImplementedException();
+    /// <summary>
+    /// The release's files are unique, safe paths inside the game folder, never the base executable and never
+    /// under .norrinix; each one names an HTTPS address, a hash and a size.
+    /// </summary>
+    public static void ValidateManifest(string gameRoot, LauncherManifest release)
+    {
+        if (release?.BaseGame is null || release.Files is null || !IsHash(release.BaseGame.Sha256) ||
+            release.BaseGame.Exe is null || !GameManifest.IsSafePath(release.BaseGame.Exe.Replace('\\', '/')))
+            throw new InvalidDataException(CoreText.UpdateManifestInvalid);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(gameRoot)) + Path.DirectorySeparatorChar;
+        var exe = release.BaseGame.Exe.Replace('\\', '/');
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var file in release.Files)
+        {
+            if (file?.Path is null || !IsHash(file.Sha256) || file.Size < 0 ||
+                !Uri.TryCreate(file.Url, UriKind.Absolute, out var address) || address.Scheme != Uri.UriSchemeHttps)
+                throw new InvalidDataException(CoreText.UpdateManifestInvalid);
+            var path = file.Path.Replace('\\', '/');
+            if (path.Split('/')[0].Equals(".norrinix", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException(CoreText.UpdateTouchesReservedFolder);
+            if (!GameManifest.IsSafePath(path)) throw new InvalidDataException(CoreText.UpdatePathUnsafe);
+            if (path.Equals(exe, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(CoreText.BaseGameNotOverwritable);
+            if (!seen.Add(path)) throw new InvalidDataException(CoreText.ManifestDuplicatePaths);
+            if (!Path.GetFullPath(Path.Combine(root, path)).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException(CoreText.FileOutsideGameFolder);
+        }
+    }
 
-    public static bool IsGameRunning(string gameRoot) => throw new NotImplementedException();
+    /// <summary>Whether the game's executable from this folder is running.</summary>
+    public static bool IsGameRunning(string gameRoot)
+    {
+        var exe = Path.GetFullPath(Path.Combine(gameRoot,
+            GameFolderLocator.ExecutableRelativePath.Replace('\\', Path.DirectorySeparatorChar)));
+        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
+        {
+            using (process)
+            {
+                // A process whose image cannot be read (another user's, or one that just ended) is not this copy.
+                try
+                {
+                    if (string.Equals(process.MainModule?.FileName, exe, StringComparison.OrdinalIgnoreCase)) return true;
+                }
+                catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or NotSupportedException) { }
+            }
+        }
+        return false;
+    }
 }
