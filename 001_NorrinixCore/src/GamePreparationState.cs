@@ -1,3 +1,4 @@
 namespace Norrinix.Core;
 
-public enum GamePreparationState { Ready }
+/// <summary>How a preparation left the game folder: already as the release wants it, or brought up to it.</summary>
+public enum GamePreparationState { Ready, Updated }

@@ -47,6 +47,82 @@ public static class UpdateEngine
         }
     }
 
+    /// <summary>
+    /// Makes the game folder match the release before a game: every patch file checked by hash, what differs
+    /// downloaded and verified into a staging folder under .norrinix, the base executable repaired when it is the
+    /// accepted source, and only then everything moved into the game, so a failed preparation changes nothing.
+    /// </summary>
+    public static async Task<GamePreparationResult> PrepareGameAsync(string gameRoot, LauncherManifest release,
+        Downloader downloads, IProgress<TransferProgress>? progress, CancellationToken ct,
+        Func<string, bool>? gameRunning = null)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(gameRoot));
+        ValidateManifest(root, release);
+        gameRunning ??= IsGameRunning;
+        if (gameRunning(root)) throw new InvalidOperationException(CoreText.CloseFortniteBeforeVerify);
+        string OnDisk(string path) => Path.Combine(root, path.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar));
+
+        progress?.Report(new(CoreText.CheckingFortniteVersion, 0, 0, null, ProgressStep.GamePreparationCheck));
+        var exe = OnDisk(release.BaseGame.Exe);
+        var exeHash = File.Exists(exe) ? await HashAsync(exe, ct).ConfigureAwait(false) : null;
+        var repair = release.BaseGame.Repair;
+        var needsRepair = !release.BaseGame.Sha256.Equals(exeHash, StringComparison.OrdinalIgnoreCase);
+        if (needsRepair && (repair is null || exeHash is null || new FileInfo(exe).Length != repair.SourceSize ||
+                            !repair.AcceptedSourceSha256.Equals(exeHash, StringComparison.OrdinalIgnoreCase)))
+            throw new InvalidDataException(CoreText.CopyNotSupportedRepair);
+
+        progress?.Report(new(CoreText.CheckingGamePatch, 0, release.Files.Count, null, ProgressStep.GamePreparationCheck));
+        var changed = new List<(string Target, string Url, string Sha256, long Size, string Name)>();
+        foreach (var (file, index) in release.Files.Select((file, index) => (file, index)))
+        {
+            var target = OnDisk(file.Path);
+            progress?.Report(new(CoreText.Verifying(Path.GetFileName(target)), index, release.Files.Count, null,
+                ProgressStep.GamePreparationCheck));
+            if (!File.Exists(target) || new FileInfo(target).Length != file.Size || !await HashMatchesAsync(target, file.Sha256, ct).ConfigureAwait(false))
+                changed.Add((target, file.Url, file.Sha256, file.Size, Path.GetFileName(target)));
+        }
+        if (needsRepair) changed.Add((exe, repair!.Url, release.BaseGame.Sha256, repair.Size, Path.GetFileName(exe)));
+        if (changed.Count == 0) return new(GamePreparationState.Ready, release.Version, 0, false, Reused: true);
+
+        var staging = Path.Combine(root, ".norrinix", "prepare");
+        LauncherUpdatePaths.RejectLinks(staging);
+        if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true);
+        Directory.CreateDirectory(staging);
+        try
+        {
+            var staged = new List<string>();
+            foreach (var (item, index) in changed.Select((item, index) => (item, index)))
+            {
+                var message = needsRepair && item.Target == exe ? CoreText.PreparingOriginalBuild : CoreText.Downloading(item.Name);
+                var destination = Path.Combine(staging, index + ".file");
+                await TrustedDownloadMirror.DownloadAsync(downloads,
+                    new DownloadRequest(item.Url, Path.Combine(staging, index + ".partial"), destination, item.Sha256, item.Size, item.Name),
+                    written => progress?.Report(new(message, written, item.Size, downloads.Meter.BytesPerSecond, ProgressStep.GamePreparationDownload)),
+                    ct).ConfigureAwait(false);
+                staged.Add(destination);
+            }
+            if (gameRunning(root)) throw new InvalidOperationException(CoreText.FortniteOpenedDuringDownload);
+            progress?.Report(new(CoreText.ApplyingVerifiedFiles, changed.Count, changed.Count, null, ProgressStep.GamePreparationDownload));
+            for (var index = 0; index < changed.Count; index++)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(changed[index].Target)!);
+                File.Move(staged[index], changed[index].Target, overwrite: true);
+            }
+        }
+        finally
+        {
+            try { Directory.Delete(staging, recursive: true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+        return new(GamePreparationState.Updated, release.Version, changed.Count, needsRepair);
+    }
+
+    private static async Task<string> HashAsync(string path, CancellationToken ct)
+    {
+        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
+        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
+    }
+
     /// <summary>Whether the game's executable from this folder is running.</summary>
     public static bool IsGameRunning(string gameRoot)
     {

@@ -54,7 +54,7 @@ public sealed class GameFixture
             NotFoundRetries = 1, NotFoundRetryDelay = TimeSpan.FromMilliseconds(5), CongestionPause = TimeSpan.FromMilliseconds(5),
             ProgressInterval = TimeSpan.FromMilliseconds(20), HashWorkers = 2,
         };
-        Release = new LauncherManifest(new BaseGame(Exe, Sha(Files[Exe])), []);
+        Release = new LauncherManifest("1.0.0", new BaseGame(Exe, Sha(Files[Exe])), []);
     }
 
     public static string UrlOf(string path) => GameDistribution.CdnBaseUrl + path;

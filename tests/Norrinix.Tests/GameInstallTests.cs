@@ -194,7 +194,7 @@ public class GameInstallTests : IDisposable
             ([File("a/b.txt"), File("A/B.txt")], CoreText.ManifestDuplicatePaths),
         })
         {
-            var error = Assert.Throws<InvalidDataException>(() => UpdateEngine.ValidateManifest(Root, new LauncherManifest(exe, files)));
+            var error = Assert.Throws<InvalidDataException>(() => UpdateEngine.ValidateManifest(Root, new LauncherManifest("1.0.0", exe, files)));
             Assert.Equal(message, error.Message);
         }
     }
