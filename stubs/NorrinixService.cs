@@ -16,8 +16,8 @@ namespace Norrinix.Stubs;
 
 public sealed class NorrinixService : HttpMessageHandler
 {
-    public const string StatusPath = "v1/status";
-    public const string ReleasePath = "v1/launcher/release";
+    public const string StatusPath = Norrinix.Launcher.ViewModels.MainViewModel.StatusPath;
+    public const string ReleasePath = Norrinix.Launcher.ViewModels.MainViewModel.ReleasePath;
     public static readonly string[] ReservedNames = ["norrinix", "admin", "moderator", "support"];
     private const int NameChangesPerMinute = 5;
 

@@ -5,6 +5,22 @@ namespace Norrinix.Launcher.ViewModels;
 /// </summary>
 public sealed record LaunchOptions(string? ActivationNonce = null, bool SkipLauncherUpdate = false, bool Probe = false)
 {
+    /// <summary>Reads --activation &lt;nonce&gt;, --skip-launcher-update and --probe; anything else is ignored.</summary>
+    public static LaunchOptions Parse(IReadOnlyList<string> args)
+    {
+        var options = new LaunchOptions();
+        for (var i = 0; i < args.Count; i++)
+        {
+            options = args[i] switch
+            {
+                "--activation" when i + 1 < args.Count => options with { ActivationNonce = args[++i] },
+                "--skip-launcher-update" => options with { SkipLauncherUpdate = true },
+                "--probe" => options with { Probe = true },
+                _ => options
+            };
+        }
+        return options;
+    }
 }
 
 /// <summary>
