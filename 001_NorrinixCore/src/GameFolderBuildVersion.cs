@@ -7,6 +7,9 @@ public static partial class GameFolderLocator
     /// <summary>The relative paths above are written with Windows separators; the file system gets this platform's.</summary>
     private static string OnDisk(string relative) => relative.Replace('\\', Path.DirectorySeparatorChar);
 
+    /// <summary>Where the game's executable lies in this game folder.</summary>
+    public static string ExecutablePath(string root) => Path.Combine(root, OnDisk(ExecutableRelativePath));
+
     /// <summary>
     /// The build's changelist and branch from Build.version, or the reason the file cannot tell them (a missing,
     /// unreadable or versionless file).

@@ -74,7 +74,7 @@ public static partial class GameFolderLocator
     public static bool ContainsExecutable(string directory)
     {
         // A malformed path counts as "no executable" instead of throwing.
-        try { return !string.IsNullOrWhiteSpace(directory) && File.Exists(Path.Combine(directory, OnDisk(ExecutableRelativePath))); }
+        try { return !string.IsNullOrWhiteSpace(directory) && File.Exists(ExecutablePath(directory)); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or IOException) { return false; }
     }
 
@@ -119,7 +119,7 @@ public static partial class GameFolderLocator
         long size;
         try
         {
-            var executable = new FileInfo(Path.Combine(root, OnDisk(ExecutableRelativePath)));
+            var executable = new FileInfo(ExecutablePath(root));
             if (!executable.Exists) return null;
             size = executable.Length;
         }

@@ -14,9 +14,7 @@ public static class UpdateEngine
     public static async Task<bool> HashMatchesAsync(string path, string? sha256, CancellationToken ct)
     {
         if (!IsHash(sha256) || !File.Exists(path)) return false;
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
-        var digest = await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false);
-        return Convert.ToHexString(digest).Equals(sha256, StringComparison.OrdinalIgnoreCase);
+        return (await HashAsync(path, ct).ConfigureAwait(false)).Equals(sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -126,8 +124,7 @@ public static class UpdateEngine
     /// <summary>Whether the game's executable from this folder is running.</summary>
     public static bool IsGameRunning(string gameRoot)
     {
-        var exe = Path.GetFullPath(Path.Combine(gameRoot,
-            GameFolderLocator.ExecutableRelativePath.Replace('\\', Path.DirectorySeparatorChar)));
+        var exe = Path.GetFullPath(GameFolderLocator.ExecutablePath(gameRoot));
         foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
         {
             using (process)

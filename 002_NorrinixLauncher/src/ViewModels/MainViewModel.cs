@@ -598,7 +598,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             WorkMessage = CoreText.ConnectingToMilan;
             Changed();
             var session = await api.CreateGameSessionAsync(CancellationToken.None);
-            var exe = Path.Combine(root, GameFolderLocator.ExecutableRelativePath.Replace('\\', Path.DirectorySeparatorChar));
+            var exe = GameFolderLocator.ExecutablePath(root);
             var start = new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe)!, UseShellExecute = false };
             start.ArgumentList.Add("-AUTH_TYPE=exchangecode");
             start.ArgumentList.Add("-AUTH_PASSWORD=" + session.ExchangeCode);
