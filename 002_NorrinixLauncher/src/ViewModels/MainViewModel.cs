@@ -189,6 +189,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
                ?? new SpeedChoice(settings.DownloadLimitBytesPerSecond);
         set
         {
+            // A list being rebuilt briefly selects nothing.
+            if (value is null) return;
             installer.BandwidthLimitBytesPerSecond = value.BytesPerSecond;
             Save(settings with { DownloadLimitBytesPerSecond = value.BytesPerSecond });
             Changed();
