@@ -23,11 +23,10 @@ public static class UpdateEngine
     /// </summary>
     public static void ValidateManifest(string gameRoot, LauncherManifest release)
     {
-        if (release?.BaseGame is null || release.Files is null || !IsHash(release.BaseGame.Sha256) ||
-            release.BaseGame.Exe is null || !GameManifest.IsSafePath(release.BaseGame.Exe.Replace('\\', '/')))
+        var exe = release?.BaseGame?.Exe?.Replace('\\', '/');
+        if (exe is null || release!.Files is null || !IsHash(release.BaseGame.Sha256) || !GameManifest.IsSafePath(exe))
             throw new InvalidDataException(CoreText.UpdateManifestInvalid);
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(gameRoot)) + Path.DirectorySeparatorChar;
-        var exe = release.BaseGame.Exe.Replace('\\', '/');
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in release.Files)
         {
@@ -88,23 +87,22 @@ public static class UpdateEngine
         Directory.CreateDirectory(staging);
         try
         {
-            var staged = new List<string>();
+            string Staged(int index) => Path.Combine(staging, index + ".file");
             foreach (var (item, index) in changed.Select((item, index) => (item, index)))
             {
-                var message = needsRepair && item.Target == exe ? CoreText.PreparingOriginalBuild : CoreText.Downloading(item.Name);
-                var destination = Path.Combine(staging, index + ".file");
+                // Only the repair names the executable: ValidateManifest keeps patch files off it.
+                var message = item.Target == exe ? CoreText.PreparingOriginalBuild : CoreText.Downloading(item.Name);
                 await TrustedDownloadMirror.DownloadAsync(downloads,
-                    new DownloadRequest(item.Url, Path.Combine(staging, index + ".partial"), destination, item.Sha256, item.Size, item.Name),
+                    new DownloadRequest(item.Url, Path.Combine(staging, index + ".partial"), Staged(index), item.Sha256, item.Size, item.Name),
                     written => progress?.Report(new(message, written, item.Size, downloads.Meter.BytesPerSecond, ProgressStep.GamePreparationDownload)),
                     ct).ConfigureAwait(false);
-                staged.Add(destination);
             }
             if (gameRunning(root)) throw new InvalidOperationException(CoreText.FortniteOpenedDuringDownload);
             progress?.Report(new(CoreText.ApplyingVerifiedFiles, changed.Count, changed.Count, null, ProgressStep.GamePreparationDownload));
             for (var index = 0; index < changed.Count; index++)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(changed[index].Target)!);
-                File.Move(staged[index], changed[index].Target, overwrite: true);
+                File.Move(Staged(index), changed[index].Target, overwrite: true);
             }
         }
         finally

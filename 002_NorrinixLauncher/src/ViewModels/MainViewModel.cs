@@ -314,7 +314,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            LoginInProgress = false;
             Fail(ex, LoginAsync, "login");
         }
         finally
