@@ -307,8 +307,10 @@ public sealed class LocalStore {
       try {
         RecordEvent("store_save_failed", ErrorFields(tokens is null ? "session_delete" : "session", ex));
       } catch (Exception) {
-        // Logging must never break login, logout, or the already completed storage operation.
+        // Logging must never hide the storage failure from the caller.
       }
+      // The caller must not take a session as saved or removed when the file was left as it was.
+      throw new InvalidOperationException(CoreText.DataFolderUnavailable, ex);
     }
   }
 

@@ -36,6 +36,12 @@ public class SignInTests : IDisposable
         bytes[^1] ^= 1;
         File.WriteAllBytes(path, bytes);
         Assert.Null(new LocalStore(folder.Path).LoadTokens());
+
+        // A session that can't be written is reported to the caller, not taken as saved.
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        var error = Assert.Throws<InvalidOperationException>(() => new LocalStore(folder.Path).SaveTokens(tokens));
+        Assert.Equal(CoreText.DataFolderUnavailable, error.Message);
     }
 
     [Fact]

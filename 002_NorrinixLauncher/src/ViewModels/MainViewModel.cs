@@ -333,7 +333,14 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public async Task SignOutAsync()
     {
         if (Busy) return;
-        await api.LogoutAsync(CancellationToken.None);
+        try { await api.LogoutAsync(CancellationToken.None); }
+        catch (InvalidOperationException ex)
+        {
+            // The saved session could not be removed: say so, and Retry removes it again.
+            page = LauncherPage.Play;
+            Fail(ex, SignOutAsync, "logout");
+            return;
+        }
         Notice = UiText.SignedOutNotice;
         NameStatus = null;
         page = LauncherPage.Play;
