@@ -58,9 +58,9 @@ public sealed record GameCandidate(
     long? Changelist, long ExecutableSize, bool SharedNextToGame, string? Detail = null)
 {
     /// <summary>
-    /// Only active builds and game builds can be launched; other kinds are reported but not used.
+    /// Only supported copies, canonical or with an unknown executable, can be launched; other kinds are reported but not used.
     /// </summary>
-    public bool IsSupported => Kind is GameCandidateKind.ActiveBuild or GameCandidateKind.GameBuild;
+    public bool IsSupported => Kind is GameCandidateKind.SupportedCanonical or GameCandidateKind.SupportedUnknownExecutable;
 }
 
 public sealed record GameLocateResult(

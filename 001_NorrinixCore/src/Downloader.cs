@@ -570,9 +570,9 @@ public sealed partial class Downloader : IDisposable
             var bytes = job.Downloaded;
             samples.Enqueue((now, bytes));
             while (samples.Count > 1 && now - samples.ElementAt(1).T >= window) samples.Dequeue();
-            var (T, Bytes) = samples.Peek();
-            var speed = now - T >= window
-                ? (bytes - Bytes) * (double)Stopwatch.Frequency / (now - T) : double.MaxValue;
+            var (oldest, oldestBytes) = samples.Peek();
+            var speed = now - oldest >= window
+                ? (bytes - oldestBytes) * (double)Stopwatch.Frequency / (now - oldest) : double.MaxValue;
             // For example, 1,000,000 bytes over a 2-second window is 0.5 MB/s, which triggers the
             // spread when the threshold is 1 MB/s.
             if (speed < Options.ParallelBelowBytesPerSecond)

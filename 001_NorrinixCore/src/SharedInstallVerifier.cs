@@ -96,7 +96,7 @@ public sealed class SharedInstallVerifier
         // A rejected catalog still writes a Partial receipt, which replaces any earlier Installed
         // state.
         if (catalog is null) { var rejected = Result(SharedInstallState.Partial, location, "catalog_missing_or_invalid"); WriteReceipt(location, rejected); return rejected; }
-        int present = 0, invalid = 0; long bytes2 = 0; bool metadata = false;
+        int present = 0, invalid = 0; long presentBytes = 0; bool metadata = false;
         var chunks = location.ChunksRoot;
         // The chunks folder is checked separately because it can be linked even when the root is
         // not.
@@ -114,7 +114,7 @@ public sealed class SharedInstallVerifier
                     ct.ThrowIfCancellationRequested(); if (!prefix.Value.TryGetValue(file.Name, out var length)) continue;
                     // A file that is a reparse point, or whose size differs from the catalog's,
                     // counts as invalid and is not counted as present.
-                    try { if ((file.Attributes & FileAttributes.ReparsePoint) != 0 || file.Length != length) invalid++; else { present++; bytes2 += length; } } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { invalid++; }
+                    try { if ((file.Attributes & FileAttributes.ReparsePoint) != 0 || file.Length != length) invalid++; else { present++; presentBytes += length; } } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { invalid++; }
                 }
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { metadata = true; }
         }
@@ -125,7 +125,7 @@ public sealed class SharedInstallVerifier
         var state = !metadata && present == identity.Objects && invalid == 0 ? SharedInstallState.Installed : present == 0 && invalid == 0 && !metadata ? SharedInstallState.Missing : SharedInstallState.Partial;
         // Receipts are consulted only once the files themselves prove the install is complete.
         // They add information to an Installed result but never create one.
-        var status = new SharedInstallStatus(state, root, identity.Objects, present, invalid, identity.Bytes, bytes2, state == SharedInstallState.Installed && DownloaderReceiptMatches(location), state == SharedInstallState.Installed && PreviousReceiptMatches(location), metadata ? "metadata_unreadable" : null, location.Layout);
+        var status = new SharedInstallStatus(state, root, identity.Objects, present, invalid, identity.Bytes, presentBytes, state == SharedInstallState.Installed && DownloaderReceiptMatches(location), state == SharedInstallState.Installed && PreviousReceiptMatches(location), metadata ? "metadata_unreadable" : null, location.Layout);
         WriteReceipt(location, status); return status;
     }
     SharedInstallStatus Result(SharedInstallState state, SharedLocation location, string? detail = null) => new(state, location.CacheRoot, identity.Objects, 0, 0, identity.Bytes, 0, false, false, detail, location.Layout);
@@ -223,7 +223,7 @@ public sealed class SharedInstallVerifier
         // entry is a 20-byte name (lowercase hex, so 40 characters), a 12-byte id, 8 skipped
         // bytes, a 64-bit length and 8 more skipped bytes. A name seen twice must carry the same
         // length, and each distinct id counts once towards the ChunkIds total.
-        for (int container = 0; container < spec.Containers; container++) { Take(8); Str(); Str(); uint count = reader.ReadUInt32(); Require(count is > 0 and < 200_000); for (uint i = 0; i < count; i++) { var name = Convert.ToHexString(Take(20)).ToLowerInvariant(); var id = Take(12); Take(8); var offset = reader.ReadUInt64(); Take(8); Require(id[11] is 2 or 3 or 6 && offset is > 0 and < 536870912); Require(!objects.TryGetValue(name, out var previous) || previous == (long)offset); objects[name] = (long)offset; chunks.Add(Convert.ToHexString(id)); } Take(checked((int)reader.ReadUInt32() * 4)); Take(checked((int)reader.ReadUInt32() * 4)); Take(20); reader.ReadByte(); }
+        for (int container = 0; container < spec.Containers; container++) { Take(8); Str(); Str(); uint count = reader.ReadUInt32(); Require(count is > 0 and < 200_000); for (uint i = 0; i < count; i++) { var name = Convert.ToHexString(Take(20)).ToLowerInvariant(); var id = Take(12); Take(8); var length = reader.ReadUInt64(); Take(8); Require(id[11] is 2 or 3 or 6 && length is > 0 and < 536870912); Require(!objects.TryGetValue(name, out var previous) || previous == (long)length); objects[name] = (long)length; chunks.Add(Convert.ToHexString(id)); } Take(checked((int)reader.ReadUInt32() * 4)); Take(checked((int)reader.ReadUInt32() * 4)); Take(20); reader.ReadByte(); }
         // The catalog is accepted only if the stream is fully consumed and the object count,
         // distinct id count and summed length all match the identity. A parsed catalog is
         // therefore always exactly the expected set.
