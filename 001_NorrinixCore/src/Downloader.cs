@@ -336,9 +336,8 @@ public sealed partial class Downloader : IDisposable
         // The idle timer cancels only when no bytes arrive for IdleTimeout; each successful read
         // restarts it.
         using var idle = new IdleTimer(ct, Options.IdleTimeout);
-        Sent sent;
         // Resume from the end of the partial; a fresh file asks for no range.
-        sent = await SendAsync(job, existing > 0 ? existing : null, null,
+        var sent = await SendAsync(job, existing > 0 ? existing : null, null,
             tcpLane: false, multiplexed: true, idle, ct).ConfigureAwait(false);
         using var response = sent.Response;
         var received = 0L;
@@ -484,7 +483,7 @@ public sealed partial class Downloader : IDisposable
             finally { if (!join.Task.IsCompleted) join.TrySetResult(false); }
         }
 
-        var failure = (Exception?)null;
+        Exception? failure = null;
 
         async Task Worker(int index)
         {

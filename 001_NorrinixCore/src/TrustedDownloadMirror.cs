@@ -53,10 +53,7 @@ public static class TrustedDownloadMirror
         catch (Exception error) when (TryGetBackup(primaryUrl, out var backup) &&
                                       IsTransportFailure(error, ct))
         {
-            // The out variable from the filter is not in scope here, so the backup URL is computed
-            // again.
-            TryGetBackup(primaryUrl, out backup);
-            return await operation(backup!).ConfigureAwait(false);
+            return await operation(backup).ConfigureAwait(false);
         }
     }
 

@@ -167,7 +167,7 @@ public sealed partial class LauncherSelfUpdater : IDisposable
         startInfo.Environment["NORRINIX_LANG"] = Lang.Code;
         using var child = Process.Start(startInfo) ?? throw new IOException(CoreText.UpdateStartFailed);
         var helperStarted = false;
-        object? failure = null;
+        Exception? failure = null;
         try
         {
             var readyWatch = Stopwatch.StartNew();
@@ -198,7 +198,7 @@ public sealed partial class LauncherSelfUpdater : IDisposable
             await child.WaitForExitAsync().ConfigureAwait(false);
         }
         // ExceptionDispatchInfo rethrows with the original stack trace.
-        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)failure).Throw();
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     private static void MarkInUse(string directory)
