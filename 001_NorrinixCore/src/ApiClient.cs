@@ -119,7 +119,7 @@ public sealed class ApiClient : IDisposable {
         // 1..365.
         var days = root.TryGetProperty("cooldownDays", out var value) &&
             value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var parsed) &&
-            parsed is > 0 and <= 365 ? parsed : 10;
+            parsed is > 0 and <= 365 ? parsed : DisplayNameRules.CooldownDays;
         // changedBefore stays null unless the reply holds a real boolean; a string such as "true"
         // does not count.
         bool? changedBefore = root.TryGetProperty("changedBefore", out var flag) &&

@@ -39,7 +39,7 @@ public static partial class GameFolderLocator
     {
         "Windows", "$Recycle.Bin", "System Volume Information", "$WinREAgent", "$SysReset",
         "$Windows.~BT", "$Windows.~WS", "Recovery", "PerfLogs", "ProgramData", "Config.Msi",
-        "WindowsApps", "AppData", "node_modules", ".git", "asset-cache-32.11", ".norrinix", "ias",
+        "WindowsApps", "AppData", "node_modules", ".git", SharedFolderName, ".norrinix", "ias",
     };
 
     private static readonly EnumerationOptions ChildEnumeration = new()
