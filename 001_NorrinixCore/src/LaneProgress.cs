@@ -1,5 +1,5 @@
 namespace Norrinix.Core;
 
 /// <summary>Snapshot handed to a file's progress sink; shared with the
-/// hash-compressed transport (Q-2026-05-12-55).</summary>
+/// hash-compressed transport.</summary>
 public sealed record LaneProgress(long BytesDone, long BytesTotal, int FilesDone, int FilesTotal);

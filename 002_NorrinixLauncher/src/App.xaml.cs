@@ -7,7 +7,7 @@ using Norrinix.Launcher.ViewModels;
 
 namespace Norrinix.Launcher;
 
-/// <summary>The start (shared/LAUNCHER.md "Shape"): options, language, store, update housekeeping, the Core classes, the window.</summary>
+/// <summary>The start: options, language, store, update housekeeping, the Core classes, the window.</summary>
 public partial class App : Application
 {
     protected override async void OnStartup(StartupEventArgs e)

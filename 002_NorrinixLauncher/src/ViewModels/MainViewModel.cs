@@ -37,7 +37,7 @@ public sealed class Command(Func<Task> run) : ICommand
 }
 
 /// <summary>
-/// The launcher's state and flows (shared/LAUNCHER.md): start, sign-in, location, check, install, play, the
+/// The launcher's state and flows: start, sign-in, location, check, install, play, the
 /// launcher update and the Settings page. Free of WPF types; the window binds to it.
 /// </summary>
 public sealed class MainViewModel : INotifyPropertyChanged
